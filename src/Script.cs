@@ -3,7 +3,6 @@ using CECommon.Interfaces;
 using CEScriptObjects;
 using System;
 using System.Linq;
-using CEScriptObjects.Interface;
 using CECommon.Structures;
 using CEActScripting.Settings;
 using System.Threading;

@@ -1,7 +1,6 @@
 using CECommon;
 using CECommon.Interfaces;
 using CECommon.Settings;
-using CEScripting.Editors;
 using CEScripting.Models;
 using System;
 using System.Collections.Generic;
