@@ -86,6 +86,12 @@ public class DesignerTests : IDisposable
         settings.UnStoreItems();
         Assert.Equal("Step3", settings.Name);
         Assert.Equal(Text("Activities/Step1.cs").Replace("class Step1", "class Step3"), Text("Activities/Step3.cs"));
+
+        var error = Named("OnFail", true);
+        error.StoreItems();
+        error.NameNoScriptUpdate = "OnFail2";
+        error.UpdateFromStored(RulePasteLogic.KeepBoth);
+        Assert.Contains("public class OnFail2 : ActivityErrorScriptBase", Text("Error/OnFail2.cs"));
     }
 
     [Theory]

@@ -162,7 +162,7 @@ public class ScriptSettings : SettingsProfile, IScriptObject
     {
         // Copies the script text so it can be recreated under this name when the profile is
         // pasted.
-        StoredScript = CEScripting.Scripting.DocumentLoadAndGetText(Name, FolderName, "", true, true);
+        StoredScript = CEScripting.Scripting.DocumentLoadAndGetText(Name, IsError ? FolderNameError : FolderName, "", true, true);
     }
 
     public override void UnStoreItems()
@@ -176,15 +176,15 @@ public class ScriptSettings : SettingsProfile, IScriptObject
         switch (logic)
         {
             case RulePasteLogic.KeepBoth:
-                CEScripting.Scripting.AddDocument(FolderName, Name, StoredScript, false, true);
+                CEScripting.Scripting.AddDocument(IsError ? FolderNameError : FolderName, Name, StoredScript, false, true);
                 break;
 
             case RulePasteLogic.KeepBothOverWrite:
-                CEScripting.Scripting.AddDocument(FolderName, Name, StoredScript, true, true);
+                CEScripting.Scripting.AddDocument(IsError ? FolderNameError : FolderName, Name, StoredScript, true, true);
                 break;
 
             case RulePasteLogic.Overwrite:
-                CEScripting.Scripting.OverwriteDocument(FolderName, Name, StoredScript);
+                CEScripting.Scripting.OverwriteDocument(IsError ? FolderNameError : FolderName, Name, StoredScript);
                 break;
         }
     }
