@@ -48,8 +48,8 @@ public class Script : IActivity, IDisposable
         // The cast throws if the matched class does not derive from ActivityScriptBase.
         ActivityScriptBase sc = (ActivityScriptBase)Activator.CreateInstance(type);
 
-        Action<string> logMsg = (s) => { progress.Report(new ProgressMessage(s, processId, CECommon.Structures.ProgressTypes.Normal)); };
-        Action<string> logError = (s) => { progress.Report(new ProgressMessage(s, processId, CECommon.Structures.ProgressTypes.Error)); };
+        Action<string> logMsg = (s) => { progress.Report(new ProgressMessage(s, processId, ProgressTypes.Normal)); };
+        Action<string> logError = (s) => { progress.Report(new ProgressMessage(s, processId, ProgressTypes.Error)); };
         Func<string, string> getPath = (s) => { return pop.ConvertPath(s, docProcess); };
         Func<string, string> getText = (s) => { return pop.ConvertText(s, docProcess); };
 
@@ -107,8 +107,8 @@ public class Script : IActivity, IDisposable
         // The error handler class must derive from ActivityErrorScriptBase, or this cast throws.
         ActivityErrorScriptBase sc = (ActivityErrorScriptBase)Activator.CreateInstance(type);
 
-        Action<string> logMsg = (s) => { progress.Report(new ProgressMessage(s, processId, CECommon.Structures.ProgressTypes.Normal)); };
-        Action<string> logError = (s) => { progress.Report(new ProgressMessage(s, processId, CECommon.Structures.ProgressTypes.Error)); };
+        Action<string> logMsg = (s) => { progress.Report(new ProgressMessage(s, processId, ProgressTypes.Normal)); };
+        Action<string> logError = (s) => { progress.Report(new ProgressMessage(s, processId, ProgressTypes.Error)); };
         Func<string, string> getPath = (s) => { return pop.ConvertPath(s, docProcess); };
         Func<string, string> getText = (s) => { return pop.ConvertText(s, docProcess); };
 
