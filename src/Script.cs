@@ -29,16 +29,16 @@ public class Script : IActivity, IDisposable
 
         // Picks the first loaded assembly whose full name contains the project id text, so the
         // scripting assembly must already be loaded into the current domain before this step runs.
-        Assembly ab = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(p => p.FullName.Contains(settings.ProjectId.ToString()));
+        Assembly assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(p => p.FullName.Contains(settings.ProjectId.ToString()));
 
-        if (ab == null)
+        if (assembly == null)
         {
             throw new Exception("Scripting assembly was not loaded");
         }
 
         // The class is matched to the profile name ignoring case, and only public exported types
         // are searched; the first match wins.
-        var type = ab.ExportedTypes.FirstOrDefault(p => p.Name.Equals(settings.Name, StringComparison.InvariantCultureIgnoreCase));
+        var type = assembly.ExportedTypes.FirstOrDefault(p => p.Name.Equals(settings.Name, StringComparison.InvariantCultureIgnoreCase));
 
         if (type == null)
         {
@@ -90,14 +90,14 @@ public class Script : IActivity, IDisposable
     {
         var settings = baseSettings as ScriptSettings;
 
-        Assembly ab = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(p => p.FullName.Contains(settings.ProjectId.ToString()));
+        Assembly assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(p => p.FullName.Contains(settings.ProjectId.ToString()));
 
-        if (ab == null)
+        if (assembly == null)
         {
             throw new Exception("Scripting assembly was not loaded");
         }
 
-        var type = ab.ExportedTypes.FirstOrDefault(p => p.Name.Equals(settings.Name, StringComparison.InvariantCultureIgnoreCase));
+        var type = assembly.ExportedTypes.FirstOrDefault(p => p.Name.Equals(settings.Name, StringComparison.InvariantCultureIgnoreCase));
 
         if (type == null)
         {
